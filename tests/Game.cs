@@ -2,7 +2,6 @@
 // any game code; each test then plays the example host on a fresh game folder.
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,6 +17,11 @@ namespace Tests
         public Game() => Host = new Host(Folder);
 
         /// <summary>Plays the commands one a line and returns what the last printed.</summary>
-        public string Run(params string[] commands) => commands.Select(Host.Run).Last();
+        public string Run(params string[] commands)
+        {
+            string last = "";
+            foreach (var c in commands) last = Host.Run(c);
+            return last;
+        }
     }
 }
