@@ -101,7 +101,7 @@ public class Host
                     var top = UnifiedPopup.m_popups.LastOrDefault() ?? throw new ArgumentException("no popup");
                     (cmd == "yes" ? top.m_yesCallback : top.m_noCallback)();
                     break;
-                case "logout": Game.instance.Logout(true, true); break;
+                case "logout": (Game.instance == null ? throw new ArgumentException("not in a world") : Game.instance).Logout(true, true); break;
                 case "key":
                     var key = Enum.Parse<KeyCode>(arg, true);
                     ZInput.m_keys.Add(key);

@@ -63,7 +63,7 @@ namespace Tests
             g.Run("no");
             Assert.Contains("Are you absolutely sure?", g.Run("start", "yes"));
             g.Run("no");
-            Assert.Null(global::Game.instance);
+            Assert.True(global::Game.instance == null);
             Assert.False(File.Exists(Trainers));
             g.Run("start", "yes", "yes");
             Assert.Equal(new[] { "Ann" }, File.ReadAllLines(Trainers));

@@ -159,7 +159,7 @@ public class ZoneSystem : MonoBehaviour
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    static readonly string[] s_environments = { "Misty", "Rain", "Clear", "ThunderStorm" };
+    static readonly string[] s_environments = { "Misty", "Rain", "ThunderStorm", "Clear" };
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f, m_dayLength = 1200f;
     string m_forceEnv = "";
