@@ -23,5 +23,12 @@ namespace Tests
             foreach (var c in commands) last = Host.Run(c);
             return last;
         }
+
+        /// <summary>Bob plays a normal world: a sword and armour equipped, wood, two foods, Swords 30.</summary>
+        public void Bob() => Run("character Bob", "newworld Field", "done", "world Field", "start", "pickup SwordIron", "pickup ArmorIronChest",
+            "pickup Wood 30", "equip SwordIron", "equip ArmorIronChest", "eat CookedMeat", "eat Bread", "train Swords 30", "logout");
+
+        /// <summary>A new character enters the arena world as a trainer.</summary>
+        public string Arena(string who = "Ann") => Run("character " + who, "newworld CombatTrainer", "done", "world CombatTrainer", "start", "yes", "yes");
     }
 }

@@ -182,10 +182,16 @@ public class Player : Humanoid
     static void WriteAll(ZPackage pkg, List<string> texts) { pkg.Write(texts.Count); texts.ForEach(pkg.Write); }
     static List<string> ReadAll(ZPackage pkg) => Enumerable.Range(0, pkg.ReadInt()).Select(_ => pkg.ReadString()).ToList();
 
-    /// <summary>Adds the saved character to this one; items go into the inventory's current rows.</summary>
+    /// <summary>
+    /// Reads the saved inventory (into the inventory's current rows), skills, foods and custom data
+    /// in place of this character's; unique key values and the known-lists are added to.
+    /// </summary>
     public void Load(ZPackage pkg)
     {
         m_isLoading = true;
+        m_inventory.RemoveAll();
+        m_foods.Clear();
+        m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--)
         {
             var item = Item(pkg.ReadString());
@@ -250,6 +256,7 @@ public class Skills
 
     public void Load(ZPackage pkg)
     {
+        m_skillData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--)
         {
             var s = GetSkill((SkillType)pkg.ReadInt());

@@ -76,7 +76,7 @@ namespace UnityEngine
         internal static string TextField(string text)
         {
             var e = Event.current;
-            if (e.type == EventType.KeyDown && e.m_control == ++s_fields) text = e.m_text;
+            if (++s_fields == e.m_control && e.type == EventType.KeyDown) text = e.m_text;
             Add($"[F{s_fields}:\"{text}\"]");
             return text;
         }
@@ -84,7 +84,7 @@ namespace UnityEngine
         internal static float Slider(float value, float left, float right)
         {
             var e = Event.current;
-            if (e.type == EventType.MouseDrag && e.m_control == ++s_sliders) value = Mathf.Clamp(float.Parse(e.m_text, System.Globalization.CultureInfo.InvariantCulture), left, right);
+            if (++s_sliders == e.m_control && e.type == EventType.MouseDrag) value = Mathf.Clamp(float.Parse(e.m_text, System.Globalization.CultureInfo.InvariantCulture), left, right);
             Add($"[S{s_sliders}:{value:0.##}]");
             return value;
         }
