@@ -62,7 +62,7 @@ public class Game : MonoBehaviour
     {
         if (save && Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);
         foreach (var c in Character.GetAllCharacters().ToList()) Destroy(c.gameObject);
-        foreach (var o in ItemDrop.s_instances.ToList<Component>().Concat(TombStone.s_instances)) Destroy(o.gameObject);
+        foreach (var o in ItemDrop.s_instances.ToList<Component>().Concat(TombStone.s_instances).ToList()) Destroy(o.gameObject);
         Destroy(gameObject);
         WorldGenerator.Deitialize();
         if (changeToStartScene) FejdStartup.instance.ShowMenu();
