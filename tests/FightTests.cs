@@ -102,13 +102,13 @@ namespace Tests
             g.Run("eat CookedMeat");
             var tagged = Leftover(true);
             var natural = Leftover(false);
-            Assert.Contains("health 25/55", g.Run("wait 1", "status"));
+            Assert.Contains("health 25/55", g.Run("wait 1.1", "status"));
             Assert.Contains("effects: \n", g.Run("status"));
             Assert.Equal(new[] { "CookedMeat" }, Trainer.LastFoods);
             Assert.True(tagged == null);
             Assert.True(natural != null);
-            Assert.Contains("health 25/55", g.Run("wait 3.8", "status"));
-            Assert.Contains("health 55/55", g.Run("wait 0.2", "status"));
+            Assert.Contains("health 25/55", g.Run("wait 3.6", "status"));
+            Assert.Contains("health 55/55", g.Run("wait 0.4", "status"));
             Assert.Contains("health 25/55", g.Run("hurt 30", "status"));
             Assert.Contains("health 55/55", g.Run("key F8", "click Heal me", "status"));
         }

@@ -27,6 +27,7 @@ namespace Tests
             t.Field("distance").SetValue(12f);
             t.Field("tab").SetValue(0);
             t.Field("itemQuality").SetValue(1);
+            HarmonyLib.Traverse.Create(typeof(CombatTrainer.Kits)).Field("draft").SetValue(null);
         }
 
         /// <summary>Plays the commands one a line and returns what the last printed.</summary>

@@ -17,6 +17,7 @@ public static class Content
         "SwordIron OneHandedWeapon 1 4 200 50", "ShieldWood Shield 1 3 150 50", "HelmetIron Helmet 1 4 300 60",
         "ArmorIronChest Chest 1 4 300 60", "ArmorIronLegs Legs 1 4 300 60", "Wood Material 50 1", "Pukeberries Consumable 20 1",
         "CookedMeat Consumable 20 1 0 0 30 10", "Bread Consumable 10 1 0 0 23 70", "Jam Consumable 10 1 0 0 15 15 40",
+        "Honey Consumable 50 1 0 0 8 35",
     };
 
     static readonly string[] s_meads =
