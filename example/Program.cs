@@ -44,7 +44,7 @@ public class Host
         if (s_loaded) Directory.CreateDirectory(Paths.ConfigPath = Path.Combine(gameFolder, "BepInEx", "config"));
         else Chainloader.Start(gameFolder, AppContext.BaseDirectory);
         s_loaded = true;
-        Game.instance?.Logout(false, false);
+        if (Game.instance != null) Game.instance.Logout(false, false);
         if (FejdStartup.instance != null) Object.Destroy(FejdStartup.instance.gameObject);
         UnifiedPopup.m_popups.Clear();
         m_menu = new GameObject("FejdStartup").AddComponent<FejdStartup>();
@@ -78,7 +78,7 @@ public class Host
         string cmd = parts[0], arg = parts.Length > 1 ? parts[1].Trim() : "";
         var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var o = new StringBuilder();
-        var p = Player.m_localPlayer;
+        var p = Player.m_localPlayer == null ? null : Player.m_localPlayer;
         var input = new List<Event>();
         int frames = 1;
         try
@@ -144,7 +144,7 @@ public class Host
         }
         catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException || e is IndexOutOfRangeException || e is NullReferenceException)
         {
-            o.AppendLine("can't: " + (e is NullReferenceException ? "not in a world" : e.Message));
+            o.AppendLine("can't: " + (e is NullReferenceException ? "no player here" : e.Message));
             frames = 0;
         }
         if (frames > 0) Frame(input.ToArray());
