@@ -21,6 +21,7 @@ namespace Tests
             ZInput.m_keys.Add(KeyCode.W);
             ZInput.m_released.Clear();
             Assert.False(ZInput.GetKey(KeyCode.W) || ZInput.GetButton("Forward") || ZInput.GetButtonDown("Forward"));
+            Assert.False(Player.m_localPlayer.TakeInput() || Player.m_localPlayer.GetComponent<PlayerController>().TakeInput());
             Assert.DoesNotContain(Title, g.Run("key Escape"));
             var closed = g.Run("key W", "scroll 5", "status");
             Assert.Contains("at (0.0, 34.0, 0.5)", closed);

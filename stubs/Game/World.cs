@@ -238,7 +238,7 @@ public static class ZInput
     public static HashSet<KeyCode> m_keys = new HashSet<KeyCode>(), m_released = new HashSet<KeyCode>();
     public static float m_scroll;
     static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
-        { ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D, ["Jump"] = KeyCode.Space, ["Use"] = KeyCode.E };
+        { ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D };
 
     /// <summary>Ends a frame: the keys held are released and the wheel stops.</summary>
     public static void Next() { m_released = m_keys; m_keys = new HashSet<KeyCode>(); m_scroll = 0f; }

@@ -5,9 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, KeyUp, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, Repaint, Layout, Used }
 
-    public enum KeyCode { None, A, D, E, S, W, Space, Tab, Return, Escape, F1, F8 }
+    public enum KeyCode { None, A, D, S, W, Escape, F8 }
 
     public class Event
     {

@@ -117,7 +117,6 @@ namespace UnityEngine
     {
         public static float time;
         public static float deltaTime = 0.1f;
-        public static int frameCount;
     }
 
     public static class Screen

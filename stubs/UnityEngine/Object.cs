@@ -20,8 +20,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = Instantiate(original, null, false);
@@ -164,8 +162,6 @@ namespace UnityEngine
 
         public Transform parent => m_parent;
         public Vector3 forward => rotation * Vector3.forward;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
@@ -214,7 +210,6 @@ namespace UnityEngine
         /// <summary>One frame: Update everywhere, then an OnGUI pass per input event, Layout and Repaint.</summary>
         public static void Frame(params Event[] input)
         {
-            Time.frameCount++;
             Time.time += Time.deltaTime;
             Run("Update");
             foreach (var e in input.Append(new Event { type = EventType.Layout }).Append(new Event { type = EventType.Repaint }))
