@@ -138,7 +138,6 @@ namespace UnityEngine
         /// <summary>Every line logged, in order; the host prints the new ones.</summary>
         public static readonly List<string> m_lines = new List<string>();
         public static void Log(object message) => m_lines.Add(message?.ToString());
-        public static void LogWarning(object message) => m_lines.Add("Warning: " + message);
         public static void LogError(object message) => m_lines.Add("Error: " + message);
     }
 
