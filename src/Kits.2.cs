@@ -531,7 +531,7 @@ static class Kits
                 GUILayout.Label("Quality", Trainer.sDim, GUILayout.Width(52));
                 if (GUILayout.Button("-", Trainer.sBtn, GUILayout.Width(26)) && it.quality > 1) it.quality--;
                 GUILayout.Label(it.quality.ToString(), Trainer.sNum, GUILayout.Width(30));
-                if (GUILayout.Button("+", Trainer.sBtn, GUILayout.Width(26))) it.quality++;
+                if (GUILayout.Button("+", Trainer.sBtn, GUILayout.Width(26)) && it.quality < shared.m_maxQuality) it.quality++;
             }
             if (shared != null && shared.m_maxStackSize > 1)
             {
