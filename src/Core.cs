@@ -298,11 +298,11 @@ namespace CombatTrainer
 
     static void Postfix(FejdStartup __instance, World __state)
     {
-      var svc = Traverse.Create(__instance).Field("m_world").GetValue<World>();
+      var world = Traverse.Create(__instance).Field("m_world").GetValue<World>();
       // Marks only when m_world changed during the call and the arena toggle is ticked. A
       // cancelled or unchanged dialog leaves the lists alone.
-      if (svc != null && svc != __state && ArenaCheckbox.Box != null && ArenaCheckbox.Box.isOn)
-        Plugin.MarkArena(svc);
+      if (world != null && world != __state && ArenaCheckbox.Box != null && ArenaCheckbox.Box.isOn)
+        Plugin.MarkArena(world);
     }
   }
 }

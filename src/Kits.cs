@@ -29,7 +29,7 @@ static class Kits
         "MeadEitrMinor", "MeadEitrLingering", "MeadTasty"
     };
     static readonly string[] Resist = { "BarleyWine", "MeadFrostResist", "MeadPoisonResist" };
-    static readonly string[] Combat =
+    static readonly string[] Utility =
     {
         "MeadBzerker", "MeadHasty", "MeadLightfoot", "MeadStrength",
         "MeadSwimmer", "MeadTrollPheromones", "MeadBugRepellent", "MeadTamer"
@@ -362,8 +362,8 @@ static class Kits
         GUILayout.BeginHorizontal();
         if (GUILayout.Button("Health, stamina, eitr", Trainer.sBtn)) foreach (var m in Healing) Give(m, 10);
         if (GUILayout.Button("Resistances", Trainer.sBtn)) foreach (var m in Resist) Give(m, 10);
-        if (GUILayout.Button("Utility", Trainer.sBtn)) foreach (var m in Combat) Give(m, 10);
-        if (GUILayout.Button("All", Trainer.sBtn)) foreach (var m in Healing.Concat(Resist).Concat(Combat)) Give(m, 10);
+        if (GUILayout.Button("Utility", Trainer.sBtn)) foreach (var m in Utility) Give(m, 10);
+        if (GUILayout.Button("All", Trainer.sBtn)) foreach (var m in Healing.Concat(Resist).Concat(Utility)) Give(m, 10);
         GUILayout.EndHorizontal();
 
         GUILayout.Label("Skills", Trainer.sHead);

@@ -54,7 +54,7 @@ namespace CombatTrainer
         static float countdown = -1f;
         static float nextTick;
         static Rect win = new Rect(40f, 60f, 680f, 700f);
-        static Vector2 scrollA, scrollB;
+        static Vector2 scrollCatalog, scrollSetup;
 
         internal static List<string> LastFoods = new List<string>();
         internal static bool DiedHere;
@@ -78,7 +78,7 @@ namespace CombatTrainer
         /// Kept at 1 or more by the minus button; nothing caps it from above.
         /// </summary>
         static int itemQuality = 1;
-        static Vector2 scrollI;
+        static Vector2 scrollItems;
         static List<KeyValuePair<GameObject, string>> items;
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace CombatTrainer
         // this character keeps being a trainer, it just looks like the chosen character.
         static void CopyFrom(PlayerProfile src)
         {
-            var from = Player.m_localPlayer;
+            var p = Player.m_localPlayer;
             // Reads the serialized character bytes the profile already holds in memory. Null means
             // this profile has no character saved.
             var data = Traverse.Create(src).Field("m_playerData").GetValue<byte[]>();
@@ -112,14 +112,14 @@ namespace CombatTrainer
                 return;
             }
 
-            from.UnequipAllItems();   // hotbar shortcuts in inventory refer to the items we are removing
+            p.UnequipAllItems();   // hotbar shortcuts in inventory refer to the items we are removing
             // Repeats until nothing is removed, so no copy of the trainer's own key survives to be
             // read back after the load.
-            while (from.RemoveUniqueKeyValue("invrows")) { }   // inventory height key, read back after loading
+            while (p.RemoveUniqueKeyValue("invrows")) { }   // inventory height key, read back after loading
             // Items are loaded into 9 rows; the real height is set from the loaded key once
             // loading is done.
-            from.GetInventory().SetHeight(9);
-            var t = Traverse.Create(from);
+            p.GetInventory().SetHeight(9);
+            var t = Traverse.Create(p);
             // Load() only adds saved entries; never let our own history bleed through.
             foreach (var name in new[] { "m_knownRecipes", "m_knownStations", "m_knownMaterial", "m_shownTutorials", "m_uniques", "m_trophies", "m_knownBiome", "m_knownTexts" })
                 t.Field(name).Method("Clear").GetValue();
@@ -127,12 +127,12 @@ namespace CombatTrainer
             // The save has already been read into memory, so nothing below can touch the other
             // character's file on disk. m_isLoading must never be left set or all later saves would no-op.
             var ok = true;
-            try { from.Load(new ZPackage(data)); }
+            try { p.Load(new ZPackage(data)); }
             catch (System.Exception e) { ok = false; Debug.LogError("[CombatTrainer] copy failed: " + e); }
             finally { t.Field("m_isLoading").SetValue(false); }
             // Runs even after a failed load, so the inventory never stays at 9 rows. It falls back
             // to 4 rows when the key is missing or is not a number.
-            from.SetInventorySize(from.TryGetUniqueKeyValue("invrows", out var v) && int.TryParse(v, out var n) ? n : 4);
+            p.SetInventorySize(p.TryGetUniqueKeyValue("invrows", out var v) && int.TryParse(v, out var n) ? n : 4);
 
             if (!ok)
             {
@@ -141,17 +141,17 @@ namespace CombatTrainer
             }
 
             // Loaded gear is only equipped here, after the inventory has its final size.
-            Traverse.Create(from).Method("EquipInventoryItems").GetValue();
+            Traverse.Create(p).Method("EquipInventoryItems").GetValue();
             // Written after Load so this character stays a trainer and records its source,
             // whatever the loaded data held.
-            from.m_customData[TrainerKey] = "1";
-            from.m_customData[SourceKey] = src.GetFilename();
-            Kits.RememberSkills(from);
-            from.SetHealth(from.GetMaxHealth());
-            from.AddStamina(from.GetMaxStamina());
+            p.m_customData[TrainerKey] = "1";
+            p.m_customData[SourceKey] = src.GetFilename();
+            Kits.RememberSkills(p);
+            p.SetHealth(p.GetMaxHealth());
+            p.AddStamina(p.GetMaxStamina());
             HealSoon();
             // Saves the trainer's own profile; src is only ever read.
-            Game.instance.GetPlayerProfile().SavePlayerData(from);
+            Game.instance.GetPlayerProfile().SavePlayerData(p);
             status = "Copied " + src.GetName() + ". " + src.GetName() + "'s own save was not touched.";
             confirmFile = null;
         }
@@ -190,11 +190,11 @@ namespace CombatTrainer
                 GUILayout.BeginHorizontal();
                 foreach (var x in others.Skip(i).Take(3))
                 {
-                    var mine = confirmFile == x.GetFilename();
+                    var armed = confirmFile == x.GetFilename();
                     // first click arms, second click copies: a stray click must not wipe the trainer's gear
-                    if (GUILayout.Button(mine ? "Click again: copy " + x.GetName() : "Copy from " + x.GetName(), mine ? sOn : sBtn, GUILayout.Width(200f)))
+                    if (GUILayout.Button(armed ? "Click again: copy " + x.GetName() : "Copy from " + x.GetName(), armed ? sOn : sBtn, GUILayout.Width(200f)))
                     {
-                        if (mine) CopyFrom(x); else confirmFile = x.GetFilename();
+                        if (armed) CopyFrom(x); else confirmFile = x.GetFilename();
                     }
                 }
                 GUILayout.EndHorizontal();
@@ -366,16 +366,16 @@ namespace CombatTrainer
             }
 
             // hand out a full stack of Pukeberries whenever none are carried
-            var rb = ObjectDB.instance.GetItemPrefab("Pukeberries");
-            if (rb != null)
+            var berries = ObjectDB.instance.GetItemPrefab("Pukeberries");
+            if (berries != null)
             {
-                var rbItem = rb.GetComponent<ItemDrop>().m_itemData.Clone();
-                rbItem.m_dropPrefab = rb;
+                var berryItem = berries.GetComponent<ItemDrop>().m_itemData.Clone();
+                berryItem.m_dropPrefab = berries;
                 // Counted by shared item name, so a partial stack also counts as carried.
-                if (p.GetInventory().CountItems(rbItem.m_shared.m_name) == 0)
+                if (p.GetInventory().CountItems(berryItem.m_shared.m_name) == 0)
                 {
-                    rbItem.m_stack = rbItem.m_shared.m_maxStackSize;
-                    p.GetInventory().AddItem(rbItem);
+                    berryItem.m_stack = berryItem.m_shared.m_maxStackSize;
+                    p.GetInventory().AddItem(berryItem);
                 }
             }
         }
@@ -658,7 +658,7 @@ namespace CombatTrainer
             if (GUILayout.Button("+", sBtn, GUILayout.Width(26f))) itemQuality++;
             GUILayout.EndHorizontal();
 
-            scrollI = GUILayout.BeginScrollView(scrollI, GUILayout.Height(470f));
+            scrollItems = GUILayout.BeginScrollView(scrollItems, GUILayout.Height(470f));
             var q = itemSearch.Trim().ToLowerInvariant();
             // Fewer than 2 letters lists nothing, instead of every item.
             if (q.Length < 2)
@@ -711,7 +711,7 @@ namespace CombatTrainer
             GUILayout.Label("Search", sDim, GUILayout.Width(56f));
             search = GUILayout.TextField(search, sField);
             GUILayout.EndHorizontal();
-            scrollA = GUILayout.BeginScrollView(scrollA, GUILayout.Height(240f));
+            scrollCatalog = GUILayout.BeginScrollView(scrollCatalog, GUILayout.Height(240f));
             var q = search.Trim().ToLowerInvariant();
             foreach (var k in Catalog())
             {
@@ -738,7 +738,7 @@ namespace CombatTrainer
             GUILayout.EndScrollView();
 
             GUILayout.Label("In the arena (frozen until Fight!)", sHead);
-            scrollB = GUILayout.BeginScrollView(scrollB, GUILayout.Height(170f));
+            scrollSetup = GUILayout.BeginScrollView(scrollSetup, GUILayout.Height(170f));
             if (Setup.Count == 0) GUILayout.Label("Nothing yet: press Add on a creature above and it appears in front of you.", sDim);
             for (int i = 0; i < Setup.Count; i++)
             {
