@@ -111,7 +111,7 @@ namespace CombatTrainer
       var data = Traverse.Create(pr).Field("m_playerData").GetValue<byte[]>();
       // save data carrying the trainer marker means it was one before
       // (safety net for lost list entries)
-      if (data != null && Encoding.UTF8.GetString(data).Contains("combattrainer_trainer"))
+      if (data != null && Encoding.UTF8.GetString(data).Contains(Trainer.TrainerKey))
       {
         // Restores the missing list entry so later entries skip the save-data check.
         Plugin.AddTrainerProfile(pr.GetFilename());
@@ -274,11 +274,10 @@ namespace CombatTrainer
         rt.anchoredPosition = seed.anchoredPosition + new Vector2(-seed.rect.width * seed.pivot.x, -seed.rect.height * seed.pivot.y - 12f);
         row.SetActive(true);
       }
-      var b = Box;
-      b.interactable = true;
+      Box.interactable = true;
       // match the toggle color the menu uses
       var tc = Traverse.Create(__instance).Field("m_toggleColor").GetValue<Color>();
-      foreach (var t in b.GetComponentsInChildren<TMP_Text>(true)) t.color = tc;
+      foreach (var t in Box.GetComponentsInChildren<TMP_Text>(true)) t.color = tc;
       // Reset on every opening so the arena stays opt-in for each new world. Turning it off does
       // not trigger the popup.
       Box.isOn = false;

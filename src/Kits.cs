@@ -161,11 +161,11 @@ static class Kits
         var p = Player.m_localPlayer;
         var inv = p.GetInventory();
         // Start from an empty bag with nothing worn.
-        ((Humanoid)p).UnequipAllItems();
+        p.UnequipAllItems();
         // Everything is unequipped before the bag is emptied, so nothing stays worn once its item
         // is gone.
         inv.RemoveAll();
-        p.SetInventorySize(6);
+        p.SetInventorySize(H);
 
         var worn = new List<ItemDrop.ItemData>();
         int failed = 0;
@@ -224,7 +224,7 @@ static class Kits
     static IEnumerable<Skills.Skill> AllSkills(Player p)
     {
         var s = p.GetSkills();
-        var via = HarmonyLib.Traverse.Create(s);
+        var via = Traverse.Create(s);
         foreach (var def in s.m_skills)
         {
             Skills.Skill sk = null;
@@ -247,7 +247,7 @@ static class Kits
     /// <summary>Stores the character's current skill levels so they can be restored later.</summary>
     internal static void RememberSkills(Player p) =>
         p.m_customData[SkillsKey] = string.Join(";",
-            ((Character)p).GetSkills().GetSkillList()
+            p.GetSkills().GetSkillList()
                 .Select(s => $"{(int)s.m_info.m_skill}={s.m_level.ToString(System.Globalization.CultureInfo.InvariantCulture)}").ToArray());
 
     static void RestoreSkills(Player p)
@@ -414,7 +414,7 @@ static class Kits
         GUILayout.EndHorizontal();
         GUILayout.Label("Click a slot and type to fill it. Drag items to move or swap them. Gold border = equipped when the kit is used.", Trainer.sDim);
 
-        var area = GUILayoutUtility.GetRect(8 * 70, 6 * 70);
+        var area = GUILayoutUtility.GetRect(W * 70, H * 70);
         var ev = Event.current;
         // A slot being held is a drag; a plain click without one is unchanged.
         bool dragging = dragFrom >= 0 && (ev.mousePosition - dragStart).magnitude > 6f;

@@ -12,12 +12,12 @@ namespace CombatTrainer
     // of the game.
     internal static class Trainer
     {
+        internal static bool MenuOpen;
         /// <summary>
         /// Opening the menu sets Frozen. It stays set after the menu closes while creatures are
         /// alive and no fight is underway. Only Fight(), an empty arena on close, StartFight with
         /// nobody alive, or the plugin going inactive clears it.
         /// </summary>
-        internal static bool MenuOpen;
         internal static bool Frozen;
 
         /// <summary>
@@ -613,7 +613,6 @@ namespace CombatTrainer
             foreach (var p in ObjectDB.instance.m_items)
             {
                 var it = p != null ? p.GetComponent<ItemDrop>() : null;
-                // Skips FW_ and SP_ prefabs.
                 if (it == null || p.name.StartsWith("FW_") || p.name.StartsWith("SP_")) continue;   // skip FW_ and SP_ prefabs
                 var name = Localization.instance.Localize(it.m_itemData.m_shared.m_name);
                 // Items without a display name or an icon are left out.
